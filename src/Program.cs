@@ -1,0 +1,81 @@
+using System;
+
+namespace SQLScripter
+{
+    /// <summary>
+    /// Entry point of the exporter. Arguments are positional: server, database, output folder, then
+    /// an optional string of target letters.
+    /// </summary>
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            // Only a missing argument list prints the usage text. One or two arguments get past
+            // this check, and the resulting IndexOutOfRangeException is reported by the catch
+            // below.
+            if (args.Length == 0)
+            {
+                Console.WriteLine("Syntax : SQLScripter.exe <Server> <Database Name> <Scripts Path> [t=Tables,v=Views, s=Stored Procedures, a=User Defined Aggregates, f=User Defined Functions, d=Database Triggers, j=Jobs Empty=All]");
+                return;
+            }
+            try
+            {
+                string serverName = args[0];
+                string databaseName = args[1];
+                string path = args[2];
+                // With no fourth argument every target is scripted. Letters outside this set are
+                // ignored, and their order does not matter.
+                string targets = "tvsafdj";
+                if (args.Length == 4)
+                {
+                    targets = args[3];
+                }
+                char[] Arrtargets = targets.ToCharArray();
+
+                ScripterHelper sh = new ScripterHelper(serverName, databaseName, path);
+                if (Array.IndexOf(Arrtargets, 't') != -1)
+                {
+                    sh.ScriptTables();
+                }
+                if (Array.IndexOf(Arrtargets, 'v') != -1)
+                {
+                    sh.ScriptViews();
+                }
+                if (Array.IndexOf(Arrtargets, 's') != -1)
+                {
+                    sh.ScriptStoredProcedures();
+                }
+                if (Array.IndexOf(Arrtargets, 'd') != -1)
+                {
+                    sh.ScriptDatabaseTriggers();
+                }
+                if (Array.IndexOf(Arrtargets, 'a') != -1)
+                {
+                    sh.ScriptUserDefinedAggregates();
+                }
+                if (Array.IndexOf(Arrtargets, 'f') != -1)
+                {
+                    sh.ScriptUserDefinedFunctions();
+                }
+                if (Array.IndexOf(Arrtargets, 'j') != -1)
+                {
+                    sh.ScriptJobs();
+                }
+                // The timestamp is saved only after every chosen target has finished. If any
+                // target throws, control skips here, so the next run rescans from the previous
+                // mark.
+                sh.SaveLastUpdate();
+                Console.WriteLine("Scripting Completed!");
+            }
+            catch (Exception exp)
+            {
+                // Errors are printed rather than rethrown, so the process still ends with exit
+                // code 0.
+                Console.WriteLine();
+                Console.WriteLine();
+                Console.WriteLine("Error :");
+                Console.WriteLine(exp.ToString());
+            }
+        }
+    }
+}
