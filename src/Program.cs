@@ -63,14 +63,18 @@ namespace SQLScripter
                 }
                 // The timestamp is saved only after every chosen target has finished. If any
                 // target throws, control skips here, so the next run rescans from the previous
-                // mark.
-                sh.SaveLastUpdate();
+                // mark. The targets share one mark, so a run that leaves out a target saves none:
+                // it would hide that target's changes from later runs.
+                if (Array.TrueForAll("tvsafdj".ToCharArray(), target => Array.IndexOf(Arrtargets, target) != -1))
+                {
+                    sh.SaveLastUpdate();
+                }
                 Console.WriteLine("Scripting Completed!");
             }
             catch (Exception exp)
             {
-                // Errors are printed rather than rethrown, so the process still ends with exit
-                // code 0.
+                // Errors are printed rather than rethrown, and the process ends with exit code 1.
+                Environment.ExitCode = 1;
                 Console.WriteLine();
                 Console.WriteLine();
                 Console.WriteLine("Error :");

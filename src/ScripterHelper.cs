@@ -9,8 +9,8 @@ namespace SQLScripter
 {
     /// <summary>
     /// Exports one database's objects to one .sql file per object, grouped in a folder per object
-    /// kind. An object is rewritten only if it changed after the timestamp stored by the previous
-    /// run.
+    /// kind. An object is written only if it changed after the timestamp stored by the previous
+    /// run, or if its file is missing.
     /// </summary>
     class ScripterHelper
     {
@@ -93,9 +93,9 @@ namespace SQLScripter
             {
                 if (!item.IsSystemObject)
                 {
-                    // Objects are keyed by Name only. Two objects with the same name in different
-                    // schemas make Add throw, and both would otherwise map to the same file.
-                    dic.Add(item.Name, item);
+                    // Objects are keyed, and their files named, by Name in the default schema and
+                    // by Schema.Name in any other, so same-named objects get files of their own.
+                    dic.Add(item.Schema == _db.DefaultSchema ? item.Name : item.Schema + "." + item.Name, item);
                 }
             }
 
@@ -111,8 +111,7 @@ namespace SQLScripter
                 foreach (string item in files)
                 {
                     // The match is case-sensitive. A file whose name differs from the object only
-                    // in case is deleted and then written again only if the object counts as
-                    // changed.
+                    // in case is deleted and then written again as a missing file.
                     if (!dic.ContainsKey(Path.GetFileNameWithoutExtension(item)))
                     {
                         File.Delete(item);
@@ -137,7 +136,7 @@ namespace SQLScripter
 
                 // The comparison is strict. An object modified at exactly the saved time is not
                 // rewritten.
-                if (lastUpdate > _lastUpdate)
+                if (lastUpdate > _lastUpdate || !File.Exists(Path.Combine(path, pair.Key + ".sql")))
                 {
                     // The mark is taken from the server's modification times, which are compared
                     // with server times on the next run. The local clock is not used, except below
@@ -147,7 +146,7 @@ namespace SQLScripter
                         _newLastUpdate = lastUpdate;
                     }
 
-                    scripter.Options.FileName = Path.Combine(path, item.Name + ".sql");
+                    scripter.Options.FileName = Path.Combine(path, pair.Key + ".sql");
                     // ToFileOnly with one FileName per call writes each object to its own file.
                     // Whether an existing file is replaced depends on SMO's AppendToFile option,
                     // which keeps its default here.
@@ -185,7 +184,7 @@ namespace SQLScripter
             {
                 if (!item.IsSystemObject)
                 {
-                    dic.Add(item.Name, item);
+                    dic.Add(item.Schema == _db.DefaultSchema ? item.Name : item.Schema + "." + item.Name, item);
                 }
             }
 
@@ -218,14 +217,14 @@ namespace SQLScripter
                     lastUpdate = item.DateLastModified;
                 }
 
-                if (lastUpdate > _lastUpdate)
+                if (lastUpdate > _lastUpdate || !File.Exists(Path.Combine(path, pair.Key + ".sql")))
                 {
                     if (lastUpdate > _newLastUpdate)
                     {
                         _newLastUpdate = lastUpdate;
                     }
 
-                    scripter.Options.FileName = Path.Combine(path, item.Name + ".sql");
+                    scripter.Options.FileName = Path.Combine(path, pair.Key + ".sql");
                     scripter.Script(new Urn[] { item.Urn });
                     count++;
                 }
@@ -257,7 +256,7 @@ namespace SQLScripter
             {
                 if (!item.IsSystemObject)
                 {
-                    dic.Add(item.Name, item);
+                    dic.Add(item.Schema == _db.DefaultSchema ? item.Name : item.Schema + "." + item.Name, item);
                 }
             }
 
@@ -290,14 +289,14 @@ namespace SQLScripter
                     lastUpdate = item.DateLastModified;
                 }
 
-                if (lastUpdate > _lastUpdate)
+                if (lastUpdate > _lastUpdate || !File.Exists(Path.Combine(path, pair.Key + ".sql")))
                 {
                     if (lastUpdate > _newLastUpdate)
                     {
                         _newLastUpdate = lastUpdate;
                     }
 
-                    scripter.Options.FileName = Path.Combine(path, item.Name + ".sql");
+                    scripter.Options.FileName = Path.Combine(path, pair.Key + ".sql");
                     scripter.Script(new Urn[] { item.Urn });
                     count++;
                 }
@@ -331,8 +330,8 @@ namespace SQLScripter
 
             string path = Path.Combine(_path, "DatabaseTriggers");
 
-            Dictionary<string, Trigger> dic = new Dictionary<string, Trigger>();
-            foreach (Trigger item in _db.Triggers)
+            Dictionary<string, DatabaseDdlTrigger> dic = new Dictionary<string, DatabaseDdlTrigger>();
+            foreach (DatabaseDdlTrigger item in _db.Triggers)
             {
                 if (!item.IsSystemObject)
                 {
@@ -356,9 +355,9 @@ namespace SQLScripter
                 }
             }
             int count = 0;
-            foreach (KeyValuePair<string, Trigger> pair in dic)
+            foreach (KeyValuePair<string, DatabaseDdlTrigger> pair in dic)
             {
-                Trigger item = pair.Value;
+                DatabaseDdlTrigger item = pair.Value;
                 DateTime lastUpdate;
                 if (_sqlmajorversion < 9)
                 {
@@ -369,7 +368,7 @@ namespace SQLScripter
                     lastUpdate = item.DateLastModified;
                 }
 
-                if (lastUpdate > _lastUpdate)
+                if (lastUpdate > _lastUpdate || !File.Exists(Path.Combine(path, item.Name + ".sql")))
                 {
                     if (lastUpdate > _newLastUpdate)
                     {
@@ -415,7 +414,7 @@ namespace SQLScripter
             // scripted.
             foreach (UserDefinedAggregate item in _db.UserDefinedAggregates)
             {
-                dic.Add(item.Name, item);
+                dic.Add(item.Schema == _db.DefaultSchema ? item.Name : item.Schema + "." + item.Name, item);
             }
 
             if (!Directory.Exists(path))
@@ -447,14 +446,14 @@ namespace SQLScripter
                     lastUpdate = item.DateLastModified;
                 }
 
-                if (lastUpdate > _lastUpdate)
+                if (lastUpdate > _lastUpdate || !File.Exists(Path.Combine(path, pair.Key + ".sql")))
                 {
                     if (lastUpdate > _newLastUpdate)
                     {
                         _newLastUpdate = lastUpdate;
                     }
 
-                    scripter.Options.FileName = Path.Combine(path, item.Name + ".sql");
+                    scripter.Options.FileName = Path.Combine(path, pair.Key + ".sql");
                     scripter.Script(new Urn[] { item.Urn });
                     count++;
                 }
@@ -486,7 +485,7 @@ namespace SQLScripter
             {
                 if (!item.IsSystemObject)
                 {
-                    dic.Add(item.Name, item);
+                    dic.Add(item.Schema == _db.DefaultSchema ? item.Name : item.Schema + "." + item.Name, item);
                 }
             }
 
@@ -519,14 +518,14 @@ namespace SQLScripter
                     lastUpdate = item.DateLastModified;
                 }
 
-                if (lastUpdate > _lastUpdate)
+                if (lastUpdate > _lastUpdate || !File.Exists(Path.Combine(path, pair.Key + ".sql")))
                 {
                     if (lastUpdate > _newLastUpdate)
                     {
                         _newLastUpdate = lastUpdate;
                     }
 
-                    scripter.Options.FileName = Path.Combine(path, item.Name + ".sql");
+                    scripter.Options.FileName = Path.Combine(path, pair.Key + ".sql");
                     scripter.Script(new Urn[] { item.Urn });
                     count++;
                 }
@@ -595,7 +594,7 @@ namespace SQLScripter
                     lastUpdate = item.DateLastModified;
                 }
 
-                if (lastUpdate > _lastUpdate)
+                if (lastUpdate > _lastUpdate || !File.Exists(Path.Combine(path, item.Name + ".sql")))
                 {
                     if (lastUpdate > _newLastUpdate)
                     {

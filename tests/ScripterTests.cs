@@ -165,47 +165,67 @@ namespace SQLScripter.Tests
         }
 
         [Fact]
-        public void ASecondRunRewritesOnlyWhatChangedAfterTheSavedMark()
+        public void ASecondRunRewritesOnlyWhatChangedAfterTheSavedMarkOrIsMissing()
         {
             CreateDatabase();
-            Assert.Contains("Scripting Tables...2" + NL, Run(Server, _database, _output, "t").Output);
+            Assert.Contains("Scripting Tables...2" + NL, Run(Server, _database, _output).Output);
             Assert.True(File.Exists(MarkFile));
             DateTime unchanged = File.GetLastWriteTimeUtc(Path.Combine(_output, "Tables", "t1.sql"));
             // MariaDB keeps modification times to the second, and the code compares them strictly.
             Thread.Sleep(1100);
             Execute("ALTER TABLE " + _database + ".t2 ADD COLUMN added INT");
 
-            (string output, _) = Run(Server, _database, _output, "t");
+            (string output, _) = Run(Server, _database, _output);
 
             Assert.Contains("Scripting Tables...1" + NL, output);
             Assert.Contains("`added` int", Script("Tables", "t2"));
             Assert.Equal(unchanged, File.GetLastWriteTimeUtc(Path.Combine(_output, "Tables", "t1.sql")));
+
+            // Scripts deleted since: each is written again, changed or not.
+            Directory.Delete(Path.Combine(_output, "Tables"), true);
+            Assert.Contains("Scripting Tables...2" + NL, Run(Server, _database, _output).Output);
+            Assert.Equal(new[] { "t1.sql", "t2.sql" }, Files("Tables"));
+        }
+
+        [Fact]
+        public void ARunThatLeavesOutAKindSavesNoMarkToHideItsChanges()
+        {
+            CreateDatabase();
+            Run(Server, _database, _output);
+            Thread.Sleep(1100);
+            Execute("ALTER PROCEDURE " + _database + ".p1 COMMENT 'changed'", "ALTER TABLE " + _database + ".t2 ADD COLUMN added INT");
+            Run(Server, _database, _output, "t");
+
+            (string output, _) = Run(Server, _database, _output, "s");
+
+            Assert.Contains("Scripting Stored Procedures...1" + NL, output);
+            Assert.Contains("COMMENT 'changed'", Script("StoredProcedures", "p1"));
         }
 
         [Fact]
         public void TheFileOfAnObjectThatIsGoneIsDeletedOnTheNextRun()
         {
             CreateDatabase();
-            Run(Server, _database, _output, "t");
+            Run(Server, _database, _output);
             Execute("DROP TABLE " + _database + ".t2");
 
-            (string output, _) = Run(Server, _database, _output, "t");
+            (string output, _) = Run(Server, _database, _output);
 
             Assert.Contains("Scripting Tables...0" + NL, output);
             Assert.Equal(new[] { "t1.sql" }, Files("Tables"));
         }
 
         [Fact]
-        public void AMistakePrintsTheErrorExitsZeroAndSavesNoMark()
+        public void AMistakePrintsTheErrorExitsOneAndSavesNoMark()
         {
             (string output, int exitCode) = Run(Server, _database);
             Assert.Contains("Error :" + NL + "System.IndexOutOfRangeException", output);
-            Assert.Equal(0, exitCode);
+            Assert.Equal(1, exitCode);
 
             // The database does not exist.
             (output, exitCode) = Run(Server, _database, _output);
             Assert.Contains("Error :" + NL + "System.NullReferenceException", output);
-            Assert.Equal(0, exitCode);
+            Assert.Equal(1, exitCode);
             Assert.False(File.Exists(MarkFile));
         }
     }

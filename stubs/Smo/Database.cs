@@ -17,6 +17,14 @@ namespace Microsoft.SqlServer.Management.Smo
         }
 
         /// <summary>
+        /// The schema that this database is, so its objects are all in the default schema.
+        /// </summary>
+        public string DefaultSchema
+        {
+            get { return _name; }
+        }
+
+        /// <summary>
         /// CREATE_TIME, which MariaDB renews on ALTER TABLE.
         /// </summary>
         public List<Table> Tables
@@ -51,9 +59,9 @@ namespace Microsoft.SqlServer.Management.Smo
         /// <summary>
         /// MariaDB has no database-level DDL triggers; its triggers belong to the schema.
         /// </summary>
-        public List<Trigger> Triggers
+        public List<DatabaseDdlTrigger> Triggers
         {
-            get { return Load<Trigger>("SELECT TRIGGER_SCHEMA, TRIGGER_NAME, CREATED FROM information_schema.TRIGGERS WHERE TRIGGER_SCHEMA = @schema"); }
+            get { return Load<DatabaseDdlTrigger>("SELECT TRIGGER_SCHEMA, TRIGGER_NAME, CREATED FROM information_schema.TRIGGERS WHERE TRIGGER_SCHEMA = @schema"); }
         }
 
         List<T> Load<T>(string sql) where T : SqlSmoObject, new()
@@ -69,7 +77,7 @@ namespace Microsoft.SqlServer.Management.Smo
     {
         static readonly HashSet<string> SystemSchemas = new HashSet<string> { "mysql", "sys", "information_schema", "performance_schema" };
 
-        internal string Schema { get; set; }
+        public string Schema { get; internal set; }
 
         public string Name { get; internal set; }
 
@@ -96,7 +104,7 @@ namespace Microsoft.SqlServer.Management.Smo
 
     public class UserDefinedAggregate : SqlSmoObject { }
 
-    public class Trigger : SqlSmoObject { }
+    public class DatabaseDdlTrigger : SqlSmoObject { }
 
     /// <summary>
     /// Names an object by its kind (the class name), schema and name.

@@ -21,6 +21,7 @@ namespace Microsoft.SqlServer.Management.Smo
             ["UserDefinedFunction"] = ("FUNCTION", 2),
             ["UserDefinedAggregate"] = ("FUNCTION", 2),
             ["Trigger"] = ("TRIGGER", 2),
+            ["DatabaseDdlTrigger"] = ("TRIGGER", 2),
             ["Job"] = ("EVENT", 3),
         };
 
