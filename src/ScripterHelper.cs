@@ -33,7 +33,7 @@ namespace SQLScripter
         /// Major version 9 is the first that supports DateLastModified and database triggers. Below
         /// that, every object counts as changed on every run.
         /// </summary>
-        int _sqlmajorversion;
+        int _sqlMajorVersion;
 
         public ScripterHelper(string serverName, string databaseName, string path)
         {
@@ -44,9 +44,9 @@ namespace SQLScripter
             Console.WriteLine("Connecting database (Server Name = '{0}', Database Name = '{1}')...", serverName, databaseName);
             _server = new Server(serverName);
             _db = _server.Databases[databaseName];
-            _sqlmajorversion = _server.Information.Version.Major;
+            _sqlMajorVersion = _server.Information.Version.Major;
             Console.WriteLine("Connected database (Server Name = '{0}', Database Name = '{1}'), SQL Version = {2}",
-                serverName, databaseName, _sqlmajorversion);
+                serverName, databaseName, _sqlMajorVersion);
             // The state file is keyed by server and database, so each pair keeps its own mark.
             // Slashes are replaced because named instances such as "HOST\INST" contain a
             // backslash, which would otherwise split the path.
@@ -123,7 +123,7 @@ namespace SQLScripter
             {
                 Table item = pair.Value;
                 DateTime lastUpdate;
-                if (_sqlmajorversion < 9)
+                if (_sqlMajorVersion < 9)
                 {
                     // Without DateLastModified, DateTime.Now forces a rewrite and moves the saved
                     // mark forward to the time of this run.
@@ -208,7 +208,7 @@ namespace SQLScripter
             {
                 View item = pair.Value;
                 DateTime lastUpdate;
-                if (_sqlmajorversion < 9)
+                if (_sqlMajorVersion < 9)
                 {
                     lastUpdate = DateTime.Now;
                 }
@@ -280,7 +280,7 @@ namespace SQLScripter
             {
                 StoredProcedure item = pair.Value;
                 DateTime lastUpdate;
-                if (_sqlmajorversion < 9)
+                if (_sqlMajorVersion < 9)
                 {
                     lastUpdate = DateTime.Now;
                 }
@@ -308,7 +308,7 @@ namespace SQLScripter
         {
             // Database triggers need version 9 or later, so older servers skip this step
             // completely. Their folder is left untouched and nothing is printed.
-            if (_sqlmajorversion < 9)
+            if (_sqlMajorVersion < 9)
             {
                 return;
             }
@@ -359,7 +359,7 @@ namespace SQLScripter
             {
                 DatabaseDdlTrigger item = pair.Value;
                 DateTime lastUpdate;
-                if (_sqlmajorversion < 9)
+                if (_sqlMajorVersion < 9)
                 {
                     lastUpdate = DateTime.Now;
                 }
@@ -387,7 +387,7 @@ namespace SQLScripter
         {
             // User-defined aggregates need version 9 or later. On older servers the step is
             // skipped before any folder is created or cleaned.
-            if (_sqlmajorversion < 9)
+            if (_sqlMajorVersion < 9)
             {
                 return;
             }
@@ -437,7 +437,7 @@ namespace SQLScripter
             {
                 UserDefinedAggregate item = pair.Value;
                 DateTime lastUpdate;
-                if (_sqlmajorversion < 9)
+                if (_sqlMajorVersion < 9)
                 {
                     lastUpdate = DateTime.Now;
                 }
@@ -509,7 +509,7 @@ namespace SQLScripter
             {
                 UserDefinedFunction item = pair.Value;
                 DateTime lastUpdate;
-                if (_sqlmajorversion < 9)
+                if (_sqlMajorVersion < 9)
                 {
                     lastUpdate = DateTime.Now;
                 }
@@ -583,7 +583,7 @@ namespace SQLScripter
             {
                 Job item = pair.Value;
                 DateTime lastUpdate;
-                if (_sqlmajorversion < 9)
+                if (_sqlMajorVersion < 9)
                 {
                     lastUpdate = DateTime.Now;
                 }
