@@ -30,34 +30,33 @@ namespace SQLScripter
                 {
                     targets = args[3];
                 }
-                char[] Arrtargets = targets.ToCharArray();
 
                 ScripterHelper sh = new ScripterHelper(serverName, databaseName, path);
-                if (Array.IndexOf(Arrtargets, 't') != -1)
+                if (targets.IndexOf('t') != -1)
                 {
                     sh.ScriptTables();
                 }
-                if (Array.IndexOf(Arrtargets, 'v') != -1)
+                if (targets.IndexOf('v') != -1)
                 {
                     sh.ScriptViews();
                 }
-                if (Array.IndexOf(Arrtargets, 's') != -1)
+                if (targets.IndexOf('s') != -1)
                 {
                     sh.ScriptStoredProcedures();
                 }
-                if (Array.IndexOf(Arrtargets, 'd') != -1)
+                if (targets.IndexOf('d') != -1)
                 {
                     sh.ScriptDatabaseTriggers();
                 }
-                if (Array.IndexOf(Arrtargets, 'a') != -1)
+                if (targets.IndexOf('a') != -1)
                 {
                     sh.ScriptUserDefinedAggregates();
                 }
-                if (Array.IndexOf(Arrtargets, 'f') != -1)
+                if (targets.IndexOf('f') != -1)
                 {
                     sh.ScriptUserDefinedFunctions();
                 }
-                if (Array.IndexOf(Arrtargets, 'j') != -1)
+                if (targets.IndexOf('j') != -1)
                 {
                     sh.ScriptJobs();
                 }
@@ -65,7 +64,7 @@ namespace SQLScripter
                 // target throws, control skips here, so the next run rescans from the previous
                 // mark. The targets share one mark, so a run that leaves out a target saves none:
                 // it would hide that target's changes from later runs.
-                if (Array.TrueForAll("tvsafdj".ToCharArray(), target => Array.IndexOf(Arrtargets, target) != -1))
+                if (Array.TrueForAll("tvsafdj".ToCharArray(), target => targets.IndexOf(target) != -1))
                 {
                     sh.SaveLastUpdate();
                 }
