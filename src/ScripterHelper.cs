@@ -163,8 +163,8 @@ namespace SQLScripter
             Console.Write("Scripting Views...");
             Scripter scripter = new Scripter();
             scripter.Server = _server;
-            // Views and the kinds after it leave out headers. The views folder uses the same
-            // delete and rewrite rules as tables.
+            // Views leave out headers, like every kind but tables and database triggers. The
+            // views folder uses the same delete and rewrite rules as tables.
             scripter.Options.IncludeHeaders = false;
             scripter.Options.SchemaQualify = true;
             scripter.Options.SchemaQualifyForeignKeysReferences = true;
